@@ -1,0 +1,48 @@
+using System;
+using System.Data;
+using System.Threading;
+using iAnywhere.Data.SQLAnywhere;
+using iAnywhere.SQLAnywhere.Server;
+
+namespace Example
+{
+	/// <summary>
+	/// CLR methods as a user writes them, for EXTERNAL NAME '.\example\bin\Debug\net48\Example.dll::Example.Methods.…'
+	/// </summary>
+	public static class Methods
+	{
+		private static int _calls;
+
+		/// <summary>
+		/// In, out and ref arguments and a return value
+		/// </summary>
+		public static long Scale(int factor, out string text, ref double value)
+		{
+			value = value * factor;
+			text = "scaled by " + factor;
+			return factor * 1000L;
+		}
+
+		/// <summary>
+		/// Writes to the console; a NULL argument arrives as null
+		/// </summary>
+		public static string Greet(string name)
+		{
+			Console.WriteLine("hello, " + (name ?? "nobody"));
+			return name == null ? "was null" : name.ToUpper();
+		}
+
+		/// <summary>
+		/// Counts the calls on this connection in a static
+		/// </summary>
+		public static int Count()
+		{
+			return ++_calls;
+		}
+
+		public static void Fail(string message)
+		{
+			throw new InvalidOperationException(message);
+		}
+	}
+}

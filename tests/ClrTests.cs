@@ -1,0 +1,80 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Mono.Data.Sqlite;
+using Xunit;
+
+/// <summary>
+/// Each test runs SAClr.exe under Mono, with the glue stand-in reading the request lines
+/// </summary>
+public class ClrTests
+{
+	private const string Methods = @"call|.\example\bin\Debug\net48\Example.dll::Example.Methods.";
+
+	private static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
+
+	private static string Connect(string db)
+	{
+		return "connect|test|" + db + "|dba|sql|test";
+	}
+
+	/// <summary>
+	/// Connects to a new database, sends the requests and returns what the program printed
+	/// </summary>
+	private static string Run(params string[] requests)
+	{
+		return RunOn(Path.GetTempFileName(), requests);
+	}
+
+	private static string RunOn(string db, params string[] requests)
+	{
+		ProcessStartInfo info = new ProcessStartInfo("mono", Path.Combine("src", "bin", "Debug", "net48", "SAClr.exe"));
+		info.WorkingDirectory = Root;
+		info.UseShellExecute = false;
+		info.RedirectStandardInput = true;
+		info.RedirectStandardOutput = true;
+		info.EnvironmentVariables["MONO_IOMAP"] = "all";
+		using (Process process = Process.Start(info))
+		{
+			process.StandardInput.WriteLine(Connect(db));
+			foreach (string request in requests)
+				process.StandardInput.WriteLine(request);
+			process.StandardInput.Close();
+			string output = process.StandardOutput.ReadToEnd();
+			process.WaitForExit();
+			return output;
+		}
+	}
+
+	[Fact]
+	public void CallCopiesOutRefAndReturnValues()
+	{
+		string output = Run(Methods + "Scale(int, out string, ref double)long|3|NULL|1.5",
+			Methods + "Greet(string)string|NULL");
+		Assert.Contains("out 0 3\nout 1 scaled by 3\nout 2 4.5\nreturn 3000\ncall 0\n", output);
+		Assert.Contains("out 0 NULL\nreturn was null\ncall 0\n", output);
+	}
+
+	[Fact]
+	public void ConsoleOutputReachesTheServer()
+	{
+		Assert.Contains("hello, world\n", Run(Methods + "Greet(string)string|world"));
+	}
+
+	[Fact]
+	public void StaticsLastForTheConnection()
+	{
+		string db = Path.GetTempFileName();
+		string output = RunOn(db, Methods + "Count()int", Methods + "Count()int", "disconnect", Connect(db), Methods + "Count()int");
+		Assert.Contains("return 1\ncall 0\nreturn 2\ncall 0\ndisconnect 0\nconnect 0 \nreturn 1\ncall 0\n", output);
+	}
+
+	[Fact]
+	public void BadSignatureUnknownTypeAndThrowingMethodEndInError()
+	{
+		string output = Run("call|no signature", Methods + "Count(money)int", Methods + "Fail(string)|on purpose");
+		Assert.Contains("error Invalid CLR method signature: 00000001no signature\ncall -1\n", output);
+		Assert.Contains("error Unsupported CLR type: money\ncall -1\n", output);
+		Assert.Contains("error on purpose\ncall -1\n", output);
+	}
+}
