@@ -44,5 +44,27 @@ namespace Example
 		{
 			throw new InvalidOperationException(message);
 		}
+
+		/// <summary>
+		/// Runs its own SQL on the server-side connection, the value as a parameter
+		/// </summary>
+		public static void AddName(string name)
+		{
+			SACommand cmd = SAServerSideConnection.Connection.CreateCommand();
+			cmd.CommandText = "INSERT INTO names VALUES (?)";
+			SAParameter param = cmd.CreateParameter();
+			param.Value = name;
+			cmd.Parameters.Add(param);
+			cmd.ExecuteNonQuery();
+		}
+
+		/// <summary>
+		/// Leaves a transaction open, which is rolled back after the call
+		/// </summary>
+		public static void AddNameAndLeave(string name)
+		{
+			SAServerSideConnection.Connection.BeginTransaction();
+			AddName(name);
+		}
 	}
 }

@@ -11,6 +11,9 @@ public class ClrTests
 {
 	private const string Methods = @"call|.\example\bin\Debug\net48\Example.dll::Example.Methods.";
 
+	private const string CreateNames = "exec|CREATE TABLE names (name VARCHAR(40))";
+	private const string Names = "SELECT group_concat(name) FROM names";
+
 	private static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
 
 	private static string Connect(string db)
@@ -46,6 +49,20 @@ public class ClrTests
 		}
 	}
 
+	/// <summary>
+	/// The first column of the first row that the query gives on the database file
+	/// </summary>
+	private static object Query(string db, string sql)
+	{
+		using (SqliteConnection conn = new SqliteConnection("Data Source=" + db))
+		{
+			conn.Open();
+			SqliteCommand cmd = conn.CreateCommand();
+			cmd.CommandText = sql;
+			return cmd.ExecuteScalar();
+		}
+	}
+
 	[Fact]
 	public void CallCopiesOutRefAndReturnValues()
 	{
@@ -76,5 +93,36 @@ public class ClrTests
 		Assert.Contains("error Invalid CLR method signature: 00000001no signature\ncall -1\n", output);
 		Assert.Contains("error Unsupported CLR type: money\ncall -1\n", output);
 		Assert.Contains("error on purpose\ncall -1\n", output);
+	}
+
+	[Fact]
+	public void ExecChangesTheDatabase()
+	{
+		string db = Path.GetTempFileName();
+		Assert.Contains("exec 0 \nexec 0 \n", RunOn(db, CreateNames, "exec|INSERT INTO names VALUES ('x')"));
+		Assert.Equal("x", Query(db, Names));
+	}
+
+	[Fact]
+	public void RefusedStatementOrDatabaseGivesSqlState()
+	{
+		Assert.Contains("exec -1 42000\n", Run("exec|INSERT INTO nowhere VALUES (1)"));
+		Assert.Contains("connect -1 08001\n", RunOn("/nonexistent/x.db"));
+	}
+
+	[Fact]
+	public void MethodRunsItsOwnSql()
+	{
+		string db = Path.GetTempFileName();
+		RunOn(db, CreateNames, Methods + "AddName(string)|from a method");
+		Assert.Equal("from a method", Query(db, Names));
+	}
+
+	[Fact]
+	public void TransactionLeftOpenIsRolledBackAfterTheCall()
+	{
+		string db = Path.GetTempFileName();
+		RunOn(db, CreateNames, Methods + "AddNameAndLeave(string)|rolled back", "exec|INSERT INTO names VALUES ('after')");
+		Assert.Equal("after", Query(db, Names));
 	}
 }
