@@ -66,5 +66,19 @@ namespace Example
 			SAServerSideConnection.Connection.BeginTransaction();
 			AddName(name);
 		}
+
+		/// <summary>
+		/// Hands back one result set: two columns and three rows, one of them holding a NULL
+		/// </summary>
+		public static void Rows(IDataReader[] results)
+		{
+			DataTable table = new DataTable();
+			table.Columns.Add("id", typeof(int));
+			table.Columns.Add("name", typeof(string));
+			table.Rows.Add(1, "one");
+			table.Rows.Add(2, DBNull.Value);
+			table.Rows.Add(3, "three");
+			results[0] = table.CreateDataReader();
+		}
 	}
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using iAnywhere.Data.SQLAnywhere;
 using Mono.Data.Sqlite;
 using Xunit;
 
@@ -124,5 +125,23 @@ public class ClrTests
 		string db = Path.GetTempFileName();
 		RunOn(db, CreateNames, Methods + "AddNameAndLeave(string)|rolled back", "exec|INSERT INTO names VALUES ('after')");
 		Assert.Equal("after", Query(db, Names));
+	}
+
+	[Fact]
+	public void FetchPullsTheResultSetIntoATable()
+	{
+		string db = Path.GetTempFileName();
+		string output = RunOn(db, Methods + "Rows(IDataReader[])", "describe", "exec|CREATE TABLE rows (id INTEGER, name VARCHAR(40))",
+			"fetch|INSERT INTO rows VALUES (?, ?)|0", "describe");
+		Assert.Contains(string.Format("resultset 0 2\ncolumn id {0} -1 1\ncolumn name {1} -1 1\n",
+			(int)SADbType.Integer, (int)SADbType.LongVarchar), output);
+		Assert.Contains("fetch 0 \nresultset -1 0\n", output);
+		Assert.Equal("1:one,2:NULL,3:three", Query(db, "SELECT group_concat(id || ':' || ifnull(name, 'NULL')) FROM rows"));
+	}
+
+	[Fact]
+	public void RefusedFetchGivesSqlState()
+	{
+		Assert.Contains("fetch -1 42000\n", Run(Methods + "Rows(IDataReader[])", "fetch|INSERT INTO nowhere VALUES (?, ?)|0"));
 	}
 }
