@@ -80,5 +80,13 @@ namespace Example
 			table.Rows.Add(3, "three");
 			results[0] = table.CreateDataReader();
 		}
+
+		/// <summary>
+		/// Waits far longer than a call may, until the server interrupts it
+		/// </summary>
+		public static void Wait()
+		{
+			Thread.Sleep(TimeSpan.FromHours(1));
+		}
 	}
 }

@@ -146,7 +146,7 @@ namespace iAnywhere
 			ManagedColDesc[] cols;
 			Int32 err = GetConnection(conn).DescribeNextResultSet(out numCols, out cols, out dataReaderHandle, out sqlstate);
 			int size = Marshal.SizeOf(typeof(ManagedColDesc));
-			types = Marshal.AllocCoTaskMem(size * Math.Max(numCols, 1));
+			types = Marshal.AllocCoTaskMem(size * numCols);
 			for (int i = 0; i < numCols; i++)
 				Marshal.StructureToPtr(cols[i], types + i * size, false);
 			return err;

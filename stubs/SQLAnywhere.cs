@@ -2,6 +2,7 @@
 // iAnywhere.Data.SQLAnywhere.v4.5): only the members that the environment and its methods call,
 // handing on to Mono.Data.Sqlite. The database is the SQLite file named by dbn.
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
 using System.Data.Common;
@@ -208,7 +209,7 @@ namespace iAnywhere.Data.SQLAnywhere
 	public sealed class SAParameterCollection : MarshalByRefObject
 	{
 		private SqliteParameterCollection _params;
-		private System.Collections.Generic.List<SAParameter> _list = new System.Collections.Generic.List<SAParameter>();
+		private List<SAParameter> _list = new List<SAParameter>();
 
 		internal SAParameterCollection(SqliteParameterCollection parameters)
 		{

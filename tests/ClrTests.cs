@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using iAnywhere.Data.SQLAnywhere;
 using Mono.Data.Sqlite;
 using Xunit;
@@ -23,7 +24,7 @@ public class ClrTests
 	}
 
 	/// <summary>
-	/// Connects to a new database, sends the requests and returns what the program printed
+	/// Connects to a new database, sends the requests and returns what the program printed within a minute
 	/// </summary>
 	private static string Run(params string[] requests)
 	{
@@ -44,9 +45,10 @@ public class ClrTests
 			foreach (string request in requests)
 				process.StandardInput.WriteLine(request);
 			process.StandardInput.Close();
-			string output = process.StandardOutput.ReadToEnd();
-			process.WaitForExit();
-			return output;
+			Task<string> output = process.StandardOutput.ReadToEndAsync();
+			if (!process.WaitForExit(60000))
+				process.Kill();
+			return output.Result;
 		}
 	}
 
@@ -143,5 +145,12 @@ public class ClrTests
 	public void RefusedFetchGivesSqlState()
 	{
 		Assert.Contains("fetch -1 42000\n", Run(Methods + "Rows(IDataReader[])", "fetch|INSERT INTO nowhere VALUES (?, ?)|0"));
+	}
+
+	[Fact]
+	public void InterruptEndsTheRunningCall()
+	{
+		string output = Run(Methods + "Wait()", "interrupt", Methods + "Count()int");
+		Assert.Contains("error Thread was interrupted from a waiting state.\ncall -1\nreturn 1\ncall 0\n", output);
 	}
 }
