@@ -68,17 +68,27 @@ namespace Example
 		}
 
 		/// <summary>
-		/// Hands back one result set: two columns and three rows, one of them holding a NULL
+		/// Hands back one result set: two columns, one of them a long string, and three rows, one
+		/// of them holding a NULL
 		/// </summary>
 		public static void Rows(IDataReader[] results)
 		{
 			DataTable table = new DataTable();
 			table.Columns.Add("id", typeof(int));
-			table.Columns.Add("name", typeof(string));
+			table.Columns.Add("name", typeof(string)).MaxLength = 40000;
 			table.Rows.Add(1, "one");
 			table.Rows.Add(2, DBNull.Value);
 			table.Rows.Add(3, "three");
 			results[0] = table.CreateDataReader();
+		}
+
+		/// <summary>
+		/// Hands back the result set of Rows and the number of its rows
+		/// </summary>
+		public static int CountedRows(IDataReader[] results)
+		{
+			Rows(results);
+			return 3;
 		}
 
 		/// <summary>

@@ -349,7 +349,7 @@ namespace iAnywhere
 			
 				// get the array of types
 				IntPtr parms;
-				err = SAClrGlue_GetParameters(_parent, argTypes, numArgs, (hasReturn ? argTypes[numArgs] : 
+				err = SAClrGlue_GetParameters(_parent, argTypes, numArgs, (hasReturn ? argTypes[argTypes.Length - 1] : 
 				                              NO_TYPE), out parms);
 				if (err < 0)
 					return err;
@@ -408,8 +408,8 @@ namespace iAnywhere
 					if (hasReturn)
 					{
 						// The return value goes in the slot just after the arguments.
-						descs[args.Length].Value = result;
-						descs[args.Length].Direction = Descriptor.INPUT;
+						descs[numArgs].Value = result;
+						descs[numArgs].Direction = Descriptor.INPUT;
 					}
 				}
 	

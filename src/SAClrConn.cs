@@ -115,11 +115,12 @@ namespace iAnywhere
 			sqlstate = "";
 			try
 			{
-				SACommand cmd = _conn.CreateCommand();
-				cmd.CommandText = stmtText;
-				cmd.Prepare();
-				cmd.ExecuteNonQuery();
-				cmd.Dispose();
+				using (SACommand cmd = _conn.CreateCommand())
+				{
+					cmd.CommandText = stmtText;
+					cmd.Prepare();
+					cmd.ExecuteNonQuery();
+				}
 			}
 			catch(SAException ex)
 			{
@@ -149,37 +150,37 @@ namespace iAnywhere
 				// readerIndex is the handle returned by DescribeNextResultSet.
 				IDataReader reader = _dataReaders[(int)readerIndex];			
 
-				SACommand cmd = _conn.CreateCommand();
-				cmd.CommandText = stmtText;
-				cmd.Prepare();
-
-				// One positional input parameter is added per reader column, so the statement
-				// needs that many placeholders.
-				for(int i=0; i < reader.FieldCount; i++)
+				using (SACommand cmd = _conn.CreateCommand())
 				{
-					SAParameter param = cmd.CreateParameter();
-					param.Direction = ParameterDirection.Input;
-					cmd.Parameters.Add(param);
-				}
+					cmd.CommandText = stmtText;
+					cmd.Prepare();
 
-				while(reader.Read())
-				{
+					// One positional input parameter is added per reader column, so the statement
+					// needs that many placeholders.
 					for(int i=0; i < reader.FieldCount; i++)
 					{
-						cmd.Parameters[i].Value = reader.GetValue(i);
+						SAParameter param = cmd.CreateParameter();
+						param.Direction = ParameterDirection.Input;
+						cmd.Parameters.Add(param);
 					}
-					cmd.ExecuteNonQuery();
-				}
+
+					while(reader.Read())
+					{
+						for(int i=0; i < reader.FieldCount; i++)
+						{
+							cmd.Parameters[i].Value = reader.GetValue(i);
+						}
+						cmd.ExecuteNonQuery();
+					}
 				
-				// see if there is another result set
-				if (!reader.NextResult()) 
-				{
-					reader.Close();
-					_dataReaders[_nextDataReader] = null;
-					_nextDataReader ++;
+					// see if there is another result set
+					if (!reader.NextResult()) 
+					{
+						reader.Close();
+						_dataReaders[_nextDataReader] = null;
+						_nextDataReader ++;
+					}
 				}
-				
-				cmd.Dispose();
 			}
 			catch(SAException ex)
 			{
@@ -213,7 +214,7 @@ namespace iAnywhere
 			{
 				// Column types with no mapping are reported as -1.
 				types[i].Type = (Int32)ConvertTypeToSAType((Type)datatable.Rows[i]["DataType"]);
-				types[i].Len = (Int16)(int)datatable.Rows[i]["ColumnSize"];
+				types[i].Len = (Int16)Math.Min((int)datatable.Rows[i]["ColumnSize"], Int16.MaxValue);
 				types[i].Nullable = (((bool)datatable.Rows[i]["AllowDBNull"]) ? true : false );
 				types[i].Name = (String)datatable.Rows[i]["ColumnName"];
 			}

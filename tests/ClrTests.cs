@@ -135,10 +135,16 @@ public class ClrTests
 		string db = Path.GetTempFileName();
 		string output = RunOn(db, Methods + "Rows(IDataReader[])", "describe", "exec|CREATE TABLE rows (id INTEGER, name VARCHAR(40))",
 			"fetch|INSERT INTO rows VALUES (?, ?)|0", "describe");
-		Assert.Contains(string.Format("resultset 0 2\ncolumn id {0} -1 1\ncolumn name {1} -1 1\n",
+		Assert.Contains(string.Format("resultset 0 2\ncolumn id {0} -1 1\ncolumn name {1} 32767 1\n",
 			(int)SADbType.Integer, (int)SADbType.LongVarchar), output);
 		Assert.Contains("fetch 0 \nresultset -1 0\n", output);
 		Assert.Equal("1:one,2:NULL,3:three", Query(db, "SELECT group_concat(id || ':' || ifnull(name, 'NULL')) FROM rows"));
+	}
+
+	[Fact]
+	public void ResultSetAndReturnValueGoBackTogether()
+	{
+		Assert.Contains("return 3\ncall 0\nresultset 0 2\n", Run(Methods + "CountedRows(IDataReader[])int", "describe"));
 	}
 
 	[Fact]
