@@ -176,6 +176,16 @@ namespace iAnywhere.Data.SQLAnywhere
 				throw new SAException(ex);
 			}
 		}
+
+		/// <summary>
+		/// Releases SQLite's statement along with the command
+		/// </summary>
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+				_cmd.Dispose();
+			base.Dispose(disposing);
+		}
 	}
 
 	/// <summary>
