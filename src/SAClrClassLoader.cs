@@ -218,25 +218,25 @@ namespace iAnywhere
 		private Type  _saRes;
 
 		// DLL imports
-		[DllImport ("dbclrenv12.dll", CharSet=CharSet.Unicode)]
+		[DllImport (SAClrConsts.c_GlueDll, CharSet=CharSet.Unicode)]
 		private static extern IntPtr SAClrGlue_InitLoader(IntPtr sdkHandle);
-		[DllImport ("dbclrenv12.dll", CharSet=CharSet.Unicode)]
+		[DllImport (SAClrConsts.c_GlueDll, CharSet=CharSet.Unicode)]
 		private static extern void SAClrGlue_FiniLoader(IntPtr parent);
-		[DllImport ("dbclrenv12.dll", CharSet=CharSet.Unicode)]
+		[DllImport (SAClrConsts.c_GlueDll, CharSet=CharSet.Unicode)]
 		private static extern IntPtr SAClrGlue_GetConnection(IntPtr parent);
-		[DllImport ("dbclrenv12.dll", CharSet=CharSet.Unicode)]
+		[DllImport (SAClrConsts.c_GlueDll, CharSet=CharSet.Unicode)]
 		private static unsafe extern byte* SAClrGlue_GetAssembly(IntPtr loader,
 				string assemblyName, out Int32 assemblySize);
-		[DllImport ("dbclrenv12.dll", CharSet=CharSet.Unicode)]
+		[DllImport (SAClrConsts.c_GlueDll, CharSet=CharSet.Unicode)]
 		private static extern Int32 SAClrGlue_FreeAssembly(IntPtr loader);
-		[DllImport ("dbclrenv12.dll", CharSet=CharSet.Unicode)]
+		[DllImport (SAClrConsts.c_GlueDll, CharSet=CharSet.Unicode)]
 		private static extern Int32 SAClrGlue_GetParameters(IntPtr loader,
 				Data.SQLAnywhere.SADbType[] argTypes, int numArgs, Data.SQLAnywhere.SADbType returnType, out IntPtr parmArray);
-		[DllImport ("dbclrenv12.dll", CharSet=CharSet.Unicode)]
+		[DllImport (SAClrConsts.c_GlueDll, CharSet=CharSet.Unicode)]
 		private static extern Int32 SAClrGlue_GetOutputDescriptor(IntPtr parent, out IntPtr parms);
-		[DllImport ("dbclrenv12.dll", CharSet=CharSet.Unicode)]
+		[DllImport (SAClrConsts.c_GlueDll, CharSet=CharSet.Unicode)]
 		private static extern Int32 SAClrGlue_SetOutputDescriptor(IntPtr parent);
-		[DllImport ("dbclrenv12.dll", CharSet=CharSet.Unicode)]
+		[DllImport (SAClrConsts.c_GlueDll, CharSet=CharSet.Unicode)]
 		private static extern Int32 SAClrGlue_SetError(IntPtr parent, string error);
 	
 		/// <param name="sdkHandle">a handle to the SQL Anywhere SDK</param>

@@ -9,7 +9,7 @@ namespace iAnywhere
 		public const string c_GlueDll = "dbclrenv12.dll";
 	
 		/// <summary>
-		/// No state. The DllImport attributes elsewhere repeat the dll name as a literal.
+		/// No state.
 		/// </summary>
 		public SAClrConsts()
 		{
