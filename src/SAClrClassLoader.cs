@@ -368,8 +368,6 @@ namespace iAnywhere
 					args[args.Length - 1] = _conn.DataReaders;
 				}
 		
-				object result = null;
-
 				// look up the method and invoke it
 				// Extract the assembly name - remove the path and .dll extension
 				Match matcher = Regex.Match (dllName, @".*\\([^\\]*)\.dll$", RegexOptions.IgnoreCase);
@@ -379,7 +377,7 @@ namespace iAnywhere
 				_marshal.SetupServerSideConnection(_conn.Connection);
 				
 				// execute the method
-				result = _marshal.ExecuteMethod (assemblyName, className, _textWriter, methodName, ref args);
+				object result = _marshal.ExecuteMethod (assemblyName, className, _textWriter, methodName, ref args);
 
 				// do a rollback to clean up any transaction state the user may have left around
 				using(Data.SQLAnywhere.SACommand cmd = _conn.Connection.CreateCommand())
@@ -517,7 +515,6 @@ namespace iAnywhere
 		private void ParseArgTypes(string argString, string returnString, out Data.SQLAnywhere.SADbType[] argTypes, out Boolean hasReturn, out Boolean hasResults) 
 		{
 			argTypes = null;
-			hasReturn = false;
 			hasResults = false;
 		
 			// Any text after the closing parenthesis counts as a return type; empty means none.

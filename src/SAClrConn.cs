@@ -215,7 +215,7 @@ namespace iAnywhere
 				// Column types with no mapping are reported as -1.
 				types[i].Type = (Int32)ConvertTypeToSAType((Type)datatable.Rows[i]["DataType"]);
 				types[i].Len = (Int16)Math.Min((int)datatable.Rows[i]["ColumnSize"], Int16.MaxValue);
-				types[i].Nullable = (((bool)datatable.Rows[i]["AllowDBNull"]) ? true : false );
+				types[i].Nullable = (bool)datatable.Rows[i]["AllowDBNull"];
 				types[i].Name = (String)datatable.Rows[i]["ColumnName"];
 			}
 
@@ -259,7 +259,6 @@ namespace iAnywhere
 
 		public int AllocateDescriptor(out DescriptorCollection output, int numArgs, int numArgsUsed, out string sqlstate)
 		{
-			output = null;
 			// Capacity is numArgs and count is numArgsUsed.
 			output = new DescriptorCollection(numArgs, numArgsUsed);
 			sqlstate = "";
