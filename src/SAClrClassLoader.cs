@@ -106,25 +106,25 @@ namespace iAnywhere
 		/// <summary>
 		/// Load a class into this AppDomain's AppDomain
 		/// </summary>
-		/// <param name="clsarray">the class file to load passed as a array of bytes</param>
-		public void Load(byte[] clsarray)
+		/// <param name="rawAssembly">the assembly file to load passed as an array of bytes</param>
+		public void Load(byte[] rawAssembly)
 		{
-			System.AppDomain.CurrentDomain.Load(clsarray);
+			System.AppDomain.CurrentDomain.Load(rawAssembly);
 		}
 
 		/// <summary>
 		/// This method calls the method given by the methodName parameter in the class
-		/// given by the className and str parameters and writes the output to textWriter.
+		/// given by the className and assemblyName parameters and writes the output to textWriter.
 		/// </summary>
-		/// <param name="str">the assembly name</param>
+		/// <param name="assemblyName">the assembly name</param>
 		/// <param name="className">the full name of the class</param>
 		/// <param name="textWriter">the stream to write output to</param>
 		/// <param name="methodName">the name of the method</param>
 		/// <param name="args">arguments passed to the method</param>
 		/// <returns>output of the method</returns>
-		internal object ExecuteMethod(string str, string className, System.IO.TextWriter textWriter, string methodName, ref object[] args) 
+		internal object ExecuteMethod(string assemblyName, string className, System.IO.TextWriter textWriter, string methodName, ref object[] args) 
 		{
-			Type type = FindType (str, className);
+			Type type = FindType (assemblyName, className);
 
 			// redirect default streams to the clrdbsp streams
 			Console.SetOut(textWriter);
@@ -166,14 +166,14 @@ namespace iAnywhere
 			                   | BindingFlags.InvokeMethod, null, null, new object[] { conn });
 		}
 
-		private Type FindType (string str, string className)
+		private Type FindType (string assemblyName, string className)
 		{
 			Assembly[] asmlist = AppDomain.CurrentDomain.GetAssemblies();
 			foreach(Assembly asm in asmlist) 
 			{
 				// The trailing comma makes "Lib" match "Lib, Version=..." but not "Lib.Extra,
 				// Version=...".
-				if(asm.FullName.StartsWith (str + ","))
+				if(asm.FullName.StartsWith (assemblyName + ","))
 				{
 					// Passing true makes GetType throw when the assembly matches but the class is
 					// missing. A null return therefore means no assembly matched.
@@ -435,12 +435,12 @@ namespace iAnywhere
 		private void LoadAssembly(string assemblyName) 
 		{
 			FileInfo fileInfo = new FileInfo(assemblyName);
-			long Length = fileInfo.Length;
+			long length = fileInfo.Length;
 
-			using (FileStream fine = new FileStream (assemblyName, FileMode.Open, FileAccess.Read))
+			using (FileStream stream = new FileStream (assemblyName, FileMode.Open, FileAccess.Read))
 			{
-				BinaryReader thefile = new BinaryReader(fine);
-				byte[] bytes = thefile.ReadBytes((int)Length);
+				BinaryReader reader = new BinaryReader(stream);
+				byte[] bytes = reader.ReadBytes((int)length);
 				
 				_marshal.Load(bytes);
 			}
